@@ -248,7 +248,7 @@ namespace garvinor
             do
             {
                 newDate -= ts;
-            } while (newDate.DayOfWeek == DayOfWeek.Monday || newDate.DayOfWeek == DayOfWeek.Saturday);
+            } while (newDate.DayOfWeek == DayOfWeek.Saturday || newDate.DayOfWeek == DayOfWeek.Sunday);
             yyyy = newDate.Year;
             mm = newDate.Month;
             dd = newDate.Day;

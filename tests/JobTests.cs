@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Hosting;
 using Stubs;
 using Xunit;
 
@@ -72,6 +74,9 @@ namespace garvinor.Tests
             float[] values = new float[date.Length];
             new RzRq().GetFinance("600000", "融资余额", date, ref values);
             Assert.Equal(new float[] { float.NaN, float.NaN, 653000, 1520000, 2310000, 0, 3052000, 0 }, values);
+            float[] days = new float[date.Length];
+            new RzRq().GetFinance("600000", "日期", date, ref days);
+            Assert.Equal(new float[] { float.NaN, float.NaN, 1100331, 1100401, 1100402, 0, 1100406, 0 }, days);
         }
 
         [Fact]
@@ -142,6 +147,54 @@ namespace garvinor.Tests
             new ShareHolders().EndTime("999999", date, ref values);
             new SinaFinance().FinanceQuarter("999999", "每股净资产-摊薄/期末股数", date, ref values);
             Assert.Equal(new float[] { 1, 2, 3, 4, 5 }, values);
+        }
+
+        [Fact]
+        public async Task PageWithoutItsMarkersGivesNothingAndIsFetchedAgain()
+        {
+            // 600001: 600000 的数据, 其中一条新闻的链接是 https
+            string dir = Path.Combine(AppContext.BaseDirectory, "data");
+            File.WriteAllText(Path.Combine(dir, "600001.json"), File.ReadAllText(Path.Combine(dir, "600000.json"))
+                .Replace("http://finance.sina.com.cn/stock/s/20100412", "https://finance.sina.com.cn/stock/s/20100412"));
+            float[] date = Days("2010-03-29", "2010-04-02");
+            float[] values = new float[date.Length];
+            string[] titles = null, urls = null, texts = null;
+            RzRq rzrq = new RzRq();
+            ShareHolders holders = new ShareHolders();
+            SinaFinance finance = new SinaFinance();
+
+            // 先是一个没有数据标记的维护页
+            IWebProxy site = WebRequest.DefaultWebProxy;
+            WebApplication maintenance = WebApplication.Create();
+            maintenance.MapFallback("{**path}", () => "Service unavailable");
+            maintenance.Urls.Add("http://127.0.0.1:0");
+            maintenance.Start();
+            WebRequest.DefaultWebProxy = new WebProxy(maintenance.Urls.First());
+            try
+            {
+                Assert.Equal(0, new SinaNews().News("600001", ref titles, ref urls));
+                Assert.Equal(0, new SinaMemord().Info("600001", date, ref values, ref texts));
+                rzrq.GetFinance("600001", "融资余额", date, ref values);
+                finance.FinanceYear("600001", "每股净资产-摊薄/期末股数", date, ref values);
+                holders.ShareHoldersCount("600001", date, ref values);
+                Assert.All(values, v => Assert.True(float.IsNaN(v)));
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = site;
+                await maintenance.StopAsync();
+            }
+
+            // 然后是替身: 维护页没有留在缓存里, 页面再取一次; 新闻的链接仍与标题成对
+            Assert.Equal(3, new SinaNews().News("600001", ref titles, ref urls));
+            Assert.Equal("http://finance.sina.com.cn/stock/s/20100408/10303.shtml", urls[2]);
+            Assert.Equal(3, new SinaMemord().Info("600001", date, ref values, ref texts));
+            rzrq.GetFinance("600001", "融资余额", date, ref values);
+            Assert.Equal(653000, At(date, values, 1100331));
+            holders.ShareHoldersCount("600001", date, ref values);
+            Assert.Equal(169458, At(date, values, 1100402));
+            finance.FinanceYear("600001", "每股净资产-摊薄/期末股数", date, ref values);
+            Assert.Equal(9.01f, At(date, values, 1100402));
         }
 
         [Fact]

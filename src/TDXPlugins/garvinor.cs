@@ -51,8 +51,8 @@ namespace garvinor
 
                 title.Add(line);
 
-                line2 = mc3[i].Value.ToString();
-                line2 = line2.Substring(0, line2.Length - 1);
+                line2 = reg3.Match(financeContent, mc[i].Index, mc2[i].Index - mc[i].Index).Value;
+                line2 = line2.TrimEnd('\'');
                 url.Add(line2);
             }
 
@@ -70,7 +70,7 @@ namespace garvinor
                 string content = GetFinanceString(stockCode);
                 item = ParseNews(content);
                 item.stockCode = stockCode;
-                if (item != null)
+                if (item != null && content.Length > 0)
                 {
                     AddFinanceItemToCache(stockCode, item);
                 }
@@ -90,7 +90,9 @@ namespace garvinor
             if (webContent.Length == 0) return webContent;
             webContent = webContent.Replace("&nbsp;", " ");
             int startPos = webContent.IndexOf(FINANCE_START) + FINANCE_START.Length;
+            if (startPos < FINANCE_START.Length) return string.Empty;
             int endPos = webContent.IndexOf(FINANCE_END, startPos);
+            if (endPos < 0) return string.Empty;
             string content = webContent.Substring(startPos, endPos - startPos);
 
             return content;
@@ -333,7 +335,7 @@ namespace garvinor
                 string content = GetFinanceString(stockCode);
                 item = ParseFinance(content);
                 item.stockCode = stockCode;
-                if (item != null)
+                if (item != null && content.Length > 0)
                 {
                     AddFinanceItemToCache(stockCode, item);
                 }
@@ -351,6 +353,7 @@ namespace garvinor
             string newSource = Regex.Replace(webContent, @"<[^>]*>", string.Empty);
             int startPos = newSource.IndexOf(FINANCE_START) + FINANCE_START.Length;
             int endPos = newSource.IndexOf(FINANCE_END);
+            if (startPos < FINANCE_START.Length || endPos < startPos) return string.Empty;
             string content = newSource.Substring(startPos, endPos - startPos);
 
             return content;
@@ -418,7 +421,8 @@ namespace garvinor
             if (content == null)
             {
                 content = GetFinanceString(stockCode);
-                AddFinanceItemToCache(stockCode,  content);
+                if (content.Length > 0)
+                    AddFinanceItemToCache(stockCode,  content);
             }
             ParseFinance(content,financeItem, timeArray, ref valueArray);
         }
@@ -449,7 +453,7 @@ namespace garvinor
                 int dd = int.Parse(date[2]);
                 float dateValue = (yyyy - 1900) * 10000 + mm * MAX_FINACE_QUEUE + dd;
                 timeSeries[i] = dateValue;
-                valueSeries[i--] = float.Parse(line[column]);
+                valueSeries[i--] = column == 1 ? dateValue : float.Parse(line[column]);
             }
 
             {
@@ -481,6 +485,7 @@ namespace garvinor
             if (webContent.Length == 0) return webContent;
             string newSource = Regex.Replace(webContent, @"<[^>]*>", string.Empty);
             int startPos = newSource.IndexOf(FINANCE_START) + FINANCE_START.Length;
+            if (startPos < FINANCE_START.Length) return string.Empty;
             string content = newSource.Substring(startPos);
 
             return content;
@@ -577,7 +582,7 @@ namespace garvinor
                 string content = GetFinanceString(stockCode,financeItem);
                 item = ParseFinance(content);
                 item.stockCode = stockCode;
-                if (item != null)
+                if (item != null && content.Length > 0)
                 {
                     AddFinanceItemToCache(stockCode, item);
                 }
@@ -773,7 +778,7 @@ namespace garvinor
             int i = 0;
             for (i = 0; i < timeSeries.Length; ++i)
             {
-                if (timeSeries[i] < time[0])
+                if (time.Length == 0 || timeSeries[i] < time[0])
                 {
                     resultSeries[i] = float.NaN;
                     continue;
@@ -836,6 +841,7 @@ namespace garvinor
             int startPos = newSource.IndexOf(FINANCE_START) + FINANCE_START.Length;
             startPos = newSource.IndexOf(FINANCE_START,startPos);
             int endPos = newSource.IndexOf(FINANCE_END);
+            if (startPos < 0 || endPos < startPos) return string.Empty;
             string content = newSource.Substring(startPos, endPos - startPos);
 
             return content;

@@ -50,7 +50,8 @@ namespace garvinor
             if (content == null)
             {
                 content = GetFinanceString(stockCode);
-                AddFinanceItemToCache(stockCode, content);
+                if (content.Length > 0)
+                    AddFinanceItemToCache(stockCode, content);
             }
 
             ParseFinance(content, financeItem, ftype,
@@ -219,6 +220,8 @@ namespace garvinor
             string text1 = Regex.Replace(content, "<[^>]*>", string.Empty);
             int startIndex = text1.IndexOf(FINANCE_START) + FINANCE_START.Length;
             int endIndex = text1.IndexOf(FINANCE_END);
+            if (startIndex < FINANCE_START.Length || endIndex < startIndex)
+                return string.Empty;
             string financeString = text1.Substring(startIndex, endIndex - startIndex);
             return financeString;
         }

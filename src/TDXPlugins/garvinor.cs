@@ -33,7 +33,6 @@ namespace garvinor
 
             expr = @"http://[^>]+'";
             Regex reg3 = new Regex(expr, RegexOptions.IgnoreCase);
-            MatchCollection mc3 = reg3.Matches(financeContent);
 
             List<string> title = new List<string>();
             List<string> url = new List<string>();

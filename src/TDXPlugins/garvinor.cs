@@ -220,7 +220,7 @@ namespace garvinor
                 int yyyy = int.Parse(days[0]);
                 int mm = int.Parse(days[1]);
                 int dd = int.Parse(days[2]);
-                val = (yyyy - 1900) * 10000 + mm * MAX_FINACE_QUEUE + dd;
+                val = (yyyy - 1900) * 10000 + mm * 100 + dd;
                 while (IsDateExist(val, dateList))
                 {
                     val = DateSub(ref yyyy, ref mm, ref dd);
@@ -253,7 +253,7 @@ namespace garvinor
             yyyy = newDate.Year;
             mm = newDate.Month;
             dd = newDate.Day;
-            return (newDate.Year - 1900) * 10000 + newDate.Month * MAX_FINACE_QUEUE + newDate.Day;
+            return (newDate.Year - 1900) * 10000 + newDate.Month * 100 + newDate.Day;
             
         }
 
@@ -450,7 +450,7 @@ namespace garvinor
                 int yyyy = int.Parse(date[0]);
                 int mm = int.Parse(date[1]);
                 int dd = int.Parse(date[2]);
-                float dateValue = (yyyy - 1900) * 10000 + mm * MAX_FINACE_QUEUE + dd;
+                float dateValue = (yyyy - 1900) * 10000 + mm * 100 + dd;
                 timeSeries[i] = dateValue;
                 valueSeries[i--] = column == 1 ? dateValue : float.Parse(line[column]);
             }
@@ -673,7 +673,7 @@ namespace garvinor
                 int yyyy = int.Parse(days[0]);
                 int mm = int.Parse(days[1]);
                 int dd = int.Parse(days[2]);
-                val = (yyyy - 1900) * 10000 + mm * MAX_FINACE_QUEUE + dd;
+                val = (yyyy - 1900) * 10000 + mm * 100 + dd;
             }
             catch (Exception)
             {

@@ -236,8 +236,7 @@ namespace garvinor
         {
             foreach (float d in dateList)
             {
-                float dd = d;
-                if (dd == date) return true;
+                if (d == date) return true;
             }
             return false;
         }
@@ -745,8 +744,7 @@ namespace garvinor
             float val = 0;
             foreach (float h in hoders)
             {
-                float v = h;
-                val += v;
+                val += h;
             }
             return val;
         }

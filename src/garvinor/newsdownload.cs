@@ -254,8 +254,7 @@ namespace garvinor
                 {
                     if (item.stockCode == stockCode)
                     {
-                        string content = item.content;
-                        return content;
+                        return item.content;
                     }
                 }
             }

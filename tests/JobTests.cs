@@ -164,7 +164,7 @@ namespace garvinor.Tests
             SinaFinance finance = new SinaFinance();
 
             // 先是一个没有数据标记的维护页
-            IWebProxy site = WebRequest.DefaultWebProxy;
+            IWebProxy standIn = WebRequest.DefaultWebProxy;
             WebApplication maintenance = WebApplication.Create();
             maintenance.MapFallback("{**path}", () => "Service unavailable");
             maintenance.Urls.Add("http://127.0.0.1:0");
@@ -181,7 +181,7 @@ namespace garvinor.Tests
             }
             finally
             {
-                WebRequest.DefaultWebProxy = site;
+                WebRequest.DefaultWebProxy = standIn;
                 await maintenance.StopAsync();
             }
 
